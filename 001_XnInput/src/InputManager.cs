@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
 using XnInput.Gamepad;
-using XnInput.Gamepad.Configuartion;
+using static XnInput.Gamepad.Configuartion;
 using XnInput.Keyboards;
 using SlimDX.DirectInput;
 using DeviceType=SlimDX.DirectInput.DeviceType;
