@@ -95,6 +95,8 @@ namespace XnRemote
 
 		public MainForm()
 		{
+			InitializeComponent();
+
 			if (this.DesignMode)
 			{
 				return;
@@ -248,12 +250,12 @@ namespace XnRemote
 			GamepadEventArgs.Button btn = e.InputButton;
 			switch (btn)
 			{
-				case GamepadEventArgs.Button.LB:
+				case GamepadEventArgs.Button.LeftButton:
 					_holdStart = 0.0f;
 					_activateSwitched = false;
 					_timeSinceLastInput.Restart();
 					break;
-				case GamepadEventArgs.Button.RB:
+				case GamepadEventArgs.Button.RightButton:
 					_activateSwitched = false;
 					_holdBack = 0.0f;
 					_timeSinceLastInput.Restart();
@@ -273,7 +275,7 @@ namespace XnRemote
 					case GamepadEventArgs.Button.X:
 						this.PerformWheelButtonUp();
 						break;
-					case GamepadEventArgs.Button.LB:
+					case GamepadEventArgs.Button.LeftButton:
 						// A hold that reached the activation duration was a toggle gesture, not a
 						// key press, so no Enter is sent. Enter was also already sent on press.
 						if (e.HeldDuration < _activateHoldDuration)
@@ -281,7 +283,7 @@ namespace XnRemote
 							SendKeys.Send("{Enter}");
 						}
 						break;
-					case GamepadEventArgs.Button.RB:
+					case GamepadEventArgs.Button.RightButton:
 						if (e.HeldDuration < _activateHoldDuration)
 						{
 							SendKeys.Send("{Esc}");
@@ -308,7 +310,7 @@ namespace XnRemote
 			GamepadEventArgs.Button btn = e.InputButton;
 			switch (btn)
 			{
-				case GamepadEventArgs.Button.LB:
+				case GamepadEventArgs.Button.LeftButton:
 					_holdStart = (float)e.HeldDuration;
 					if (!_activateSwitched && _holdStart > _activateHoldDuration && _holdBack > _activateHoldDuration)
 					{
@@ -321,7 +323,7 @@ namespace XnRemote
 					}
 					_timeSinceLastInput.Restart();
 					break;
-				case GamepadEventArgs.Button.RB:
+				case GamepadEventArgs.Button.RightButton:
 					_holdBack = (float)e.HeldDuration;
 					if (!_activateSwitched && _holdStart > _activateHoldDuration && _holdBack > _activateHoldDuration)
 					{
@@ -338,7 +340,7 @@ namespace XnRemote
 			{
 				switch (e.InputButton)
 				{
-					case GamepadEventArgs.Button.LStick:
+					case GamepadEventArgs.Button.LeftStick:
 						// The stick moves a float accumulator rather than the cursor directly, so
 						// fractional per-tick movement adds up instead of being rounded away. Y is
 						// subtracted because stick up is positive while screen Y grows downward.
@@ -348,15 +350,15 @@ namespace XnRemote
 						this._mouseY -= e.RangeY * AppSettings.GetInstance().MouseSpeedLeft;
 						Cursor.Position = new Point((int)Math.Round(this._mouseX),(int)Math.Round(this._mouseY));
 						break;
-					case GamepadEventArgs.Button.RStick:
+					case GamepadEventArgs.Button.RightStick:
 						this._mouseX += e.RangeX * AppSettings.GetInstance().MouseSpeedRight;
 						this._mouseY -= e.RangeY * AppSettings.GetInstance().MouseSpeedRight;
 						Cursor.Position = new Point((int)Math.Round(this._mouseX), (int)Math.Round(this._mouseY));
 						break;
-					case GamepadEventArgs.Button.RT:
+					case GamepadEventArgs.Button.RightTrigger:
 						this.PerformWheelScroll(AppSettings.GetInstance().ScrollSpeed);
 						break;
-					case GamepadEventArgs.Button.LT:
+					case GamepadEventArgs.Button.LeftTrigger:
 						this.PerformWheelScroll(-AppSettings.GetInstance().ScrollSpeed);
 						break;
 					default:
@@ -386,23 +388,23 @@ namespace XnRemote
 					case GamepadEventArgs.Button.X:
 						this.PerformWheelButtonDown();
 						break;
-					case GamepadEventArgs.Button.RT:
+					case GamepadEventArgs.Button.RightTrigger:
 						this.PerformWheelScroll(AppSettings.GetInstance().ScrollSpeed);
 						break;
-					case GamepadEventArgs.Button.LT:
+					case GamepadEventArgs.Button.LeftTrigger:
 						this.PerformWheelScroll(-AppSettings.GetInstance().ScrollSpeed);
 						break;
-					case GamepadEventArgs.Button.Dpad:
+					case GamepadEventArgs.Button.DPad:
 						if (e.RangeX < 0) SendKeys.Send("{Left}");
 						if (e.RangeX > 0) SendKeys.Send("{Right}");
 						if (e.RangeY < 0) SendKeys.Send("{Down}");
 						if (e.RangeY > 0) SendKeys.Send("{Up}");
 						break;
-                    case GamepadEventArgs.Button.LB:
+                    case GamepadEventArgs.Button.LeftButton:
 						SendKeys.Send("{Enter}");
 						break;
-                    case GamepadEventArgs.Button.RB:
-						SendKeys.Send("{Escape}");
+                    case GamepadEventArgs.Button.RightButton:
+						SendKeys.Send("{Esc}");
 						break;
 				}
 
