@@ -88,24 +88,41 @@ namespace Tests
 			ManualResetEvent running = new ManualResetEvent(false);
 			Loops.Add(() =>
 			{
-				using (start())
+				// An exception that ends the loop fails the test; the thread goes on to the next.
+				try
+				{
+					using (start())
+					{
+						running.Set();
+						Application.Run();
+					}
+				}
+				finally
 				{
 					running.Set();
-					Application.Run();
+					_ended.Set();
 				}
-				_ended.Set();
 			});
-			running.WaitOne();
+			Assert.True(running.WaitOne(10000), "The message loop did not start.");
 		}
 
+		/// <summary>
+		/// Runs function in the loop, failing once the loop has not run it for 5 s.
+		/// </summary>
 		public T Invoke<T>(Func<T> function)
 		{
-			return (T)_marshal.Invoke(function);
+			IAsyncResult call = _marshal.BeginInvoke(function);
+			Assert.True(call.AsyncWaitHandle.WaitOne(5000), "The message loop has stopped.");
+			return (T)_marshal.EndInvoke(call);
 		}
 
 		public void Invoke(Action action)
 		{
-			_marshal.Invoke(action);
+			Invoke(() =>
+			{
+				action();
+				return 0;
+			});
 		}
 
 		public bool Join()
@@ -118,7 +135,7 @@ namespace Tests
 			if (!_ended.WaitOne(0))
 			{
 				Invoke(() => Application.ExitThread());
-				_ended.WaitOne();
+				Join();
 			}
 		}
 	}
