@@ -74,8 +74,9 @@ namespace SlimDX.DirectInput
 
 		public DirectInput()
 		{
-			if (PadFolder() != null)
-				_deviceChanges = DeviceChangeBroadcast.Watch(PadFolder());
+			string folder = PadFolder();
+			if (folder != null)
+				_deviceChanges = DeviceChangeBroadcast.Watch(folder);
 		}
 
 		/// <summary>
@@ -94,10 +95,11 @@ namespace SlimDX.DirectInput
 		public IList<DeviceInstance> GetDevices(DeviceClass deviceClass, DeviceEnumerationFlags enumerationFlags)
 		{
 			List<DeviceInstance> devices = new List<DeviceInstance>();
-			if (PadFolder() == null)
+			string folder = PadFolder();
+			if (folder == null)
 				return devices;
 
-			foreach (string padFile in Directory.GetFiles(PadFolder()).OrderBy(f => f, StringComparer.Ordinal))
+			foreach (string padFile in Directory.GetFiles(folder).OrderBy(f => f, StringComparer.Ordinal))
 			{
 				Dictionary<string, string> lines = Joystick.ReadPadFile(padFile);
 				if (lines == null)
