@@ -182,6 +182,12 @@ namespace Tests
 				Assert.Equal(new[] { "Gamepad PlayerTwo pad2 False", "Gamepad PlayerTwo pad4 True" }, host.Events);
 				Assert.True(host.Input.IsConnected(PlayerIndex.PlayerThree));
 				Assert.False(host.Input.IsConnected(PlayerIndex.PlayerFour));
+
+				// A second pad of pad1's model gets its own slot and is read on its own.
+				File.WriteAllText(Path.Combine(Pads.Folder, "twin"), "name pad1\nbuttons 12\npressed 0");
+				host.Input.CheckDevices();
+				host.Input.Update(0.1);
+				Assert.Equal(new[] { "Gamepad PlayerFour pad1 True", "Held 3 A 1 0 0.1" }, host.Events.Skip(2));
 			}
 		}
 

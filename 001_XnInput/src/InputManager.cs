@@ -268,9 +268,9 @@ namespace XnInput
             {
                 for (int i = 0; i < 4; ++i)
                 {
-                    // Devices are matched by ProductGuid, so two controllers with the same product
-                    // GUID are treated as the same device.
-                    if (_GamePads[i] != null && _GamePads[i].Identifier == deviceInstance.ProductGuid)
+                    // Devices are matched by InstanceGuid, so two controllers of the same product
+                    // are told apart.
+                    if (_GamePads[i] != null && _GamePads[i].Identifier == deviceInstance.InstanceGuid)
                     {
                         used[i] = true;
                     }
@@ -279,7 +279,7 @@ namespace XnInput
             // disconnect devices which are in used slots but aren't actually in the found devices
             for (int i = 0; i < 4; ++i)
             {
-                // A slot that holds a pad whose ProductGuid is not in the attached list is cleared
+                // A slot that holds a pad whose InstanceGuid is not in the attached list is cleared
                 // here. This has to happen before new pads are assigned, so the freed slot can be
                 // reused in the same pass.
                 if (!used[i] && _GamePads[i] != null)
@@ -299,9 +299,8 @@ namespace XnInput
                 // skip the ones that are already here
                 for (int j = 0; j < 4; ++j)
                 {
-                    // A device whose ProductGuid already sits in a slot is skipped. This also
-                    // skips a second attached controller of the same product.
-                    if (_GamePads[j] != null && _GamePads[j].Identifier == deviceInstance.ProductGuid)
+                    // A device whose InstanceGuid already sits in a slot is skipped.
+                    if (_GamePads[j] != null && _GamePads[j].Identifier == deviceInstance.InstanceGuid)
                     {
                         found = false;
                         break;

@@ -32,6 +32,7 @@ namespace SlimDX.DirectInput
 
 	public class DeviceInstance
 	{
+		public Guid InstanceGuid { get; internal set; }
 		public Guid ProductGuid { get; internal set; }
 		public string ProductName { get; internal set; }
 		public string InstanceName { get; internal set; }
@@ -89,8 +90,9 @@ namespace SlimDX.DirectInput
 		}
 
 		/// <summary>
-		/// Every file in the SLIMDX_JOYSTICKS folder, in name order; its product GUID is the MD5
-		/// hash of the file name, so it stays the same from call to call.
+		/// Every file in the SLIMDX_JOYSTICKS folder, in name order; its instance GUID is the MD5
+		/// hash of the file name and its product GUID that of its name, so both stay the same from
+		/// call to call, and files of the same name are pads of the same product.
 		/// </summary>
 		public IList<DeviceInstance> GetDevices(DeviceClass deviceClass, DeviceEnumerationFlags enumerationFlags)
 		{
@@ -107,13 +109,15 @@ namespace SlimDX.DirectInput
 				string name;
 				if (!lines.TryGetValue("name", out name))
 					name = Path.GetFileNameWithoutExtension(padFile);
-				using (MD5 md5 = MD5.Create())
-				{
-					Guid product = new Guid(md5.ComputeHash(Encoding.UTF8.GetBytes(Path.GetFileName(padFile))));
-					devices.Add(new DeviceInstance { ProductGuid = product, ProductName = name, InstanceName = name, PadFile = padFile });
-				}
+				devices.Add(new DeviceInstance { InstanceGuid = Hash(Path.GetFileName(padFile)), ProductGuid = Hash(name), ProductName = name, InstanceName = name, PadFile = padFile });
 			}
 			return devices;
+		}
+
+		private static Guid Hash(string text)
+		{
+			using (MD5 md5 = MD5.Create())
+				return new Guid(md5.ComputeHash(Encoding.UTF8.GetBytes(text)));
 		}
 
 		public void Dispose()
@@ -129,15 +133,33 @@ namespace SlimDX.DirectInput
 		internal int LowerBound = 0;
 		internal int UpperBound = 65535;
 
-		public DeviceInstance Information { get; private set; }
+		private DeviceInstance _information;
+		private bool _disposed;
+
+		/// <summary>
+		/// Throws once the joystick is disposed, as the device behind it is released.
+		/// </summary>
+		public DeviceInstance Information
+		{
+			get
+			{
+				if (_disposed)
+					throw new ObjectDisposedException("Joystick");
+				return _information;
+			}
+		}
+
 		public Capabilities Capabilities { get; private set; }
 
-		public Joystick(DirectInput directInput, Guid product)
+		/// <summary>
+		/// Opens the first attached game controller whose instance or product GUID is the one given.
+		/// </summary>
+		public Joystick(DirectInput directInput, Guid instanceOrProduct)
 		{
-			Information = directInput.GetDevices(DeviceClass.GameController, DeviceEnumerationFlags.AttachedOnly).FirstOrDefault(d => d.ProductGuid == product);
-			Dictionary<string, string> lines = Information == null ? null : ReadPadFile(Information.PadFile);
+			_information = directInput.GetDevices(DeviceClass.GameController, DeviceEnumerationFlags.AttachedOnly).FirstOrDefault(d => d.InstanceGuid == instanceOrProduct || d.ProductGuid == instanceOrProduct);
+			Dictionary<string, string> lines = _information == null ? null : ReadPadFile(_information.PadFile);
 			if (lines == null)
-				throw new InvalidOperationException("No attached game controller has the product " + product + ".");
+				throw new InvalidOperationException("No attached game controller has the GUID " + instanceOrProduct + ".");
 
 			Capabilities = new Capabilities { ButtonCount = Numbers(lines, "buttons").FirstOrDefault(), PovCount = Numbers(lines, "povs").FirstOrDefault() };
 		}
@@ -199,6 +221,7 @@ namespace SlimDX.DirectInput
 
 		public void Dispose()
 		{
+			_disposed = true;
 		}
 
 		private int Axis(Dictionary<string, string> lines, string key)

@@ -31,7 +31,7 @@ namespace XnInput.Gamepad
 		{
 			Joystick newJoystick = null;
 			try {
-				newJoystick = new Joystick(InputManager.GetInstance().DirectInputInterface, directInputDeviceInstance.ProductGuid);
+				newJoystick = new Joystick(InputManager.GetInstance().DirectInputInterface, directInputDeviceInstance.InstanceGuid);
 			} catch (Exception ex) {
 				Console.WriteLine("[Error][InputManager] " + ex.ToString());
 				newJoystick = null;
@@ -41,7 +41,7 @@ namespace XnInput.Gamepad
 				return null;
 
 			DirectInputGamepad newGamepad = new DirectInputGamepad();
-			newGamepad.Identifier = directInputDeviceInstance.ProductGuid;
+			newGamepad.Identifier = directInputDeviceInstance.InstanceGuid;
 			newGamepad.JoyStick = newJoystick;
 			return newGamepad;
 		}
@@ -78,10 +78,10 @@ namespace XnInput.Gamepad
 		public void Disconnect()
 		{
 			Console.WriteLine("Gamepad disconnected. (" + _Player.ToString() + ") (" + JoyStick.Information.InstanceName + ")");
+			InputManager.GetInstance().RaiseInputEvent(InputManager.InputDeviceType.GamePad, InputManager.InputEventType.Connection, new InputDeviceConnectivityArgs(_Player, JoyStick.Information.InstanceName, false));
+
 			JoyStick.Unacquire();
 			JoyStick.Dispose();
-
-			InputManager.GetInstance().RaiseInputEvent(InputManager.InputDeviceType.GamePad, InputManager.InputEventType.Connection, new InputDeviceConnectivityArgs(_Player, JoyStick.Information.InstanceName, false));
 		}
 
 		/// <summary>
