@@ -6,6 +6,7 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
+using Microsoft.Win32;
 using XnInput;
 using XnRemote;
 using Xunit;
@@ -186,8 +187,8 @@ namespace Tests
 				});
 				Assert.True(Pads.WaitFor(() => remote.Ui.Invoke(() => Form.ActiveForm == window)));
 
-				// Y and Start send theirs on release. Mono's SendKeys gives {Esc} no key code, so RB's key
-				// is only counted.
+				// Each tap sends one key, LB, RB, Y and Start theirs on release. Mono's SendKeys gives
+				// {Esc} no key code, so RB's key is only counted.
 				string[] presses = { "pov 27000", "pov 9000", "pov 0", "pov 18000", "pressed 4", "pressed 3", "pressed 6", "pressed 5" };
 				Keys[] sent = { Keys.Left, Keys.Right, Keys.Up, Keys.Down, Keys.Enter, Keys.Back, Keys.Space, Keys.None };
 				for (int i = 0; i < presses.Length; i++)
@@ -197,8 +198,8 @@ namespace Tests
 					Thread.Sleep(100);
 					Pads.Set("pad1", "");
 					Assert.True(Pads.WaitFor(() => keys.Count > 0));
-					Assert.Equal(sent[i], keys[0]);
 					Thread.Sleep(100);
+					Assert.Equal(new[] { sent[i] }, remote.Ui.Invoke(() => keys.ToArray()));
 				}
 				remote.Ui.Invoke(() => window.Dispose());
 			}
@@ -275,9 +276,26 @@ namespace Tests
 			Assert.False(AutoStarter.IsEnabled);
 			AutoStarter.Enable();
 			Assert.True(AutoStarter.IsEnabled);
+			Assert.Equal("TargetPath=" + Application.ExecutablePath, File.ReadLines(Environment.GetFolderPath(Environment.SpecialFolder.Startup) + "\\XnRemote.lnk").First());
 			AutoStarter.Disable();
 			AutoStarter.Disable();
 			Assert.False(AutoStarter.IsEnabled);
+
+			// The registry mode, with the Run key that Windows always has.
+			Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run").Dispose();
+			AutoStarter.StartMode = AutoStarter.Mode.Registry;
+			try
+			{
+				AutoStarter.Disable();
+				AutoStarter.Enable();
+				Assert.True(AutoStarter.IsEnabled);
+				AutoStarter.Disable();
+				Assert.False(AutoStarter.IsEnabled);
+			}
+			finally
+			{
+				AutoStarter.StartMode = AutoStarter.Mode.StartupFolder;
+			}
 		}
 
 		[Fact]

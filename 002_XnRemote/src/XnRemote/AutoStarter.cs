@@ -67,10 +67,12 @@ namespace XnRemote
         {
             // Written under HKCU, so startup applies to the current user only and needs no
             // elevation.
-            RegistryKey runKey = Registry.CurrentUser.OpenSubKey(RUN_LOCATION, true);
-            // The path is quoted so that spaces in it survive as one command.
-            string executablePath = "\"" + System.Windows.Forms.Application.ExecutablePath.ToString() + "\"";
-            runKey.SetValue(VALUE_NAME, executablePath);
+            using (RegistryKey runKey = Registry.CurrentUser.OpenSubKey(RUN_LOCATION, true))
+            {
+                // The path is quoted so that spaces in it survive as one command.
+                string executablePath = "\"" + System.Windows.Forms.Application.ExecutablePath.ToString() + "\"";
+                runKey.SetValue(VALUE_NAME, executablePath);
+            }
         }
 
 
@@ -82,26 +84,28 @@ namespace XnRemote
         {
             get
             {
-                RegistryKey runKey = Registry.CurrentUser.OpenSubKey(RUN_LOCATION, true);
-                string executablePath = "\"" + System.Windows.Forms.Application.ExecutablePath.ToString() + "\"";
-
-                //key not exists
-                if (runKey == null)
+                using (RegistryKey runKey = Registry.CurrentUser.OpenSubKey(RUN_LOCATION, true))
                 {
-                    return false;
+                    string executablePath = "\"" + System.Windows.Forms.Application.ExecutablePath.ToString() + "\"";
+
+                    //key not exists
+                    if (runKey == null)
+                    {
+                        return false;
+                    }
+
+                    string value = (string)runKey.GetValue(VALUE_NAME);
+
+                    //autostart not configured
+                    if (value == null)
+                    {
+                        return false;
+                    }
+
+                    // Counts as enabled only when the stored value equals this executable's quoted
+                    // path. An entry written by a copy in another location reads as disabled.
+                    return (value == executablePath);
                 }
-
-                string value = (string)runKey.GetValue(VALUE_NAME);
-
-                //autostart not configured
-                if (value == null)
-                {
-                    return false;
-                }
-
-                // Counts as enabled only when the stored value equals this executable's quoted
-                // path. An entry written by a copy in another location reads as disabled.
-                return (value == executablePath);
             }
         }
 
@@ -112,8 +116,11 @@ namespace XnRemote
         /// </summary>
         private static void DisableRegistryStartup()
         {
-            RegistryKey runKey = Registry.CurrentUser.OpenSubKey(RUN_LOCATION, true);
-            runKey.DeleteValue(VALUE_NAME);
+            using (RegistryKey runKey = Registry.CurrentUser.OpenSubKey(RUN_LOCATION, true))
+            {
+                // A missing value is no error, so Disable can be called repeatedly.
+                runKey.DeleteValue(VALUE_NAME, false);
+            }
         }
 
         /// <summary>
@@ -128,7 +135,7 @@ namespace XnRemote
 
             IWshRuntimeLibrary.IWshShortcut shortcut = (IWshRuntimeLibrary.IWshShortcut)wsh.CreateShortcut(path);
             shortcut.Description = "Start XnRemote on system startup.";
-            shortcut.TargetPath = "\"" + System.Windows.Forms.Application.ExecutablePath.ToString() + "\"";
+            shortcut.TargetPath = System.Windows.Forms.Application.ExecutablePath.ToString();
             shortcut.Save();
         }
 

@@ -277,7 +277,7 @@ namespace XnRemote
 						break;
 					case GamepadEventArgs.Button.LeftButton:
 						// A hold that reached the activation duration was a toggle gesture, not a
-						// key press, so no Enter is sent. Enter was also already sent on press.
+						// key press, so no Enter is sent.
 						if (e.HeldDuration < _activateHoldDuration)
 						{
 							SendKeys.Send("{Enter}");
@@ -399,12 +399,6 @@ namespace XnRemote
 						if (e.RangeX > 0) SendKeys.Send("{Right}");
 						if (e.RangeY < 0) SendKeys.Send("{Down}");
 						if (e.RangeY > 0) SendKeys.Send("{Up}");
-						break;
-                    case GamepadEventArgs.Button.LeftButton:
-						SendKeys.Send("{Enter}");
-						break;
-                    case GamepadEventArgs.Button.RightButton:
-						SendKeys.Send("{Esc}");
 						break;
 				}
 
