@@ -216,13 +216,11 @@ namespace XnInput.Gamepad
 
 			Configuartion deserializedSettings;
 			XmlSerializer Serializer = new XmlSerializer(typeof(Configuartion));
-			TextReader Reader = new StreamReader(filePath);
+			using (TextReader Reader = new StreamReader(filePath))
 			// Document type definitions are refused and no external resolver is used, so a file
 			// cannot pull in outside content.
-			XmlReader xmlReader = XmlReader.Create(Reader, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null });
-			deserializedSettings = (Configuartion)Serializer.Deserialize(xmlReader);
-			xmlReader.Close();
-			Reader.Close();
+			using (XmlReader xmlReader = XmlReader.Create(Reader, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null }))
+				deserializedSettings = (Configuartion)Serializer.Deserialize(xmlReader);
 
 			return deserializedSettings;
 		}
