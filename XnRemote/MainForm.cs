@@ -48,8 +48,8 @@ namespace XnRemote
 		private float _mouseX;
 		private float _mouseY;
 		private bool  _activateSwitched;
-		private float _holdStart;
-		private float _holdBack;
+		private float _holdLeftButton;
+		private float _holdRightButton;
 
 		private static bool _remoteEnabled;
 
@@ -87,7 +87,7 @@ namespace XnRemote
 
 		//Event from Setting
 		public static event EventHandler OnToolActivated;
-		public static event EventHandler OnToolDectivated;
+		public static event EventHandler OnToolDeactivated;
 
 		#endregion Events and Handlers 
 
@@ -147,7 +147,7 @@ namespace XnRemote
 			InputManager.OnReleased += OnReleased;
 			
 			Settings.OnToolActivated += OnSettingsActivated;
-			Settings.OnToolDectivated += OnSettingsDeactivated;
+			Settings.OnToolDeactivated += OnSettingsDeactivated;
 }
 
 		#endregion Constructors 
@@ -183,7 +183,7 @@ namespace XnRemote
 
 		/// <summary>
 		/// Flips the remote state. Callers choose whether to beep and whether to raise
-		/// OnToolActivated or OnToolDectivated. The settings path passes false for events so a
+		/// OnToolActivated or OnToolDeactivated. The settings path passes false for events so a
 		/// change that came from Settings is not echoed back to it.
 		/// </summary>
 		internal void ChangeActiveState(bool playSound, bool sendEvents)
@@ -221,8 +221,8 @@ namespace XnRemote
 			}
 			// Clear both shoulder hold timers so the same continuous hold cannot toggle the state
 			// a second time.
-			_holdBack = 0.0f;
-			_holdStart = 0.0f;
+			_holdRightButton = 0.0f;
+			_holdLeftButton = 0.0f;
 
             if(playSound)
                 player.Dispose();
@@ -234,9 +234,9 @@ namespace XnRemote
 				{
 					OnToolActivated(null, EventArgs.Empty);
 				}
-				if (!RemoteEnabled && OnToolDectivated != null)
+				if (!RemoteEnabled && OnToolDeactivated != null)
 				{
-					OnToolDectivated(null, EventArgs.Empty);
+					OnToolDeactivated(null, EventArgs.Empty);
 				}
 			}
 		}
@@ -251,13 +251,13 @@ namespace XnRemote
 			switch (btn)
 			{
 				case GamepadEventArgs.Button.LeftButton:
-					_holdStart = 0.0f;
+					_holdLeftButton = 0.0f;
 					_activateSwitched = false;
 					_timeSinceLastInput.Restart();
 					break;
 				case GamepadEventArgs.Button.RightButton:
 					_activateSwitched = false;
-					_holdBack = 0.0f;
+					_holdRightButton = 0.0f;
 					_timeSinceLastInput.Restart();
 					break;
 			}
@@ -311,26 +311,26 @@ namespace XnRemote
 			switch (btn)
 			{
 				case GamepadEventArgs.Button.LeftButton:
-					_holdStart = (float)e.HeldDuration;
-					if (!_activateSwitched && _holdStart > _activateHoldDuration && _holdBack > _activateHoldDuration)
+					_holdLeftButton = (float)e.HeldDuration;
+					if (!_activateSwitched && _holdLeftButton > _activateHoldDuration && _holdRightButton > _activateHoldDuration)
 					{
 						ChangeActiveState(true, true);
 						// Latch until either shoulder button is released, so one long hold toggles
 						// only once.
 						_activateSwitched = true;
-						_holdStart = 0.0f;
-						_holdBack = 0.0f;
+						_holdLeftButton = 0.0f;
+						_holdRightButton = 0.0f;
 					}
 					_timeSinceLastInput.Restart();
 					break;
 				case GamepadEventArgs.Button.RightButton:
-					_holdBack = (float)e.HeldDuration;
-					if (!_activateSwitched && _holdStart > _activateHoldDuration && _holdBack > _activateHoldDuration)
+					_holdRightButton = (float)e.HeldDuration;
+					if (!_activateSwitched && _holdLeftButton > _activateHoldDuration && _holdRightButton > _activateHoldDuration)
 					{
 						ChangeActiveState(true, true);
 						_activateSwitched = true;
-						_holdStart = 0.0f;
-						_holdBack = 0.0f;
+						_holdLeftButton = 0.0f;
+						_holdRightButton = 0.0f;
 					}
 					_timeSinceLastInput.Restart();
 					break;
@@ -463,7 +463,7 @@ namespace XnRemote
 		public static extern void mouse_event(uint dwFlags,  uint dx,  uint dy, uint cButtons, IntPtr dwExtraInfo);
 
 		// Launch the on screen keyboard
-		public static void LunchOsk()
+		public static void LaunchOsk()
 		{
 			try
 			{

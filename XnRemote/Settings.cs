@@ -28,7 +28,7 @@ namespace XnRemote
 		#region Events
 
 		public static event EventHandler OnToolActivated;
-		public static event EventHandler OnToolDectivated;
+		public static event EventHandler OnToolDeactivated;
 
 		#endregion Events
 
@@ -129,9 +129,9 @@ namespace XnRemote
 			{
 				OnToolActivated(this, EventArgs.Empty);
 			}
-			if (!_remoteActive.Checked && OnToolDectivated != null)
+			if (!_remoteActive.Checked && OnToolDeactivated != null)
 			{
-				OnToolDectivated(this, EventArgs.Empty);
+				OnToolDeactivated(this, EventArgs.Empty);
 			}
 		}
 
@@ -155,14 +155,14 @@ namespace XnRemote
 		protected override void OnLoad(EventArgs e)
 		{
 			MainForm.OnToolActivated += OnMainFormStateChanged;
-			MainForm.OnToolDectivated += OnMainFormStateChanged;
+			MainForm.OnToolDeactivated += OnMainFormStateChanged;
 			base.OnLoad(e);
 		}
 
 		protected override void OnFormClosed(FormClosedEventArgs e)
 		{
 			MainForm.OnToolActivated -= OnMainFormStateChanged;
-			MainForm.OnToolDectivated -= OnMainFormStateChanged;
+			MainForm.OnToolDeactivated -= OnMainFormStateChanged;
 			base.OnFormClosed(e);
 		}
 

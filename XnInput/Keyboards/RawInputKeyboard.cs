@@ -45,7 +45,7 @@ namespace XnInput.Keyboards
 			Device.KeyboardInput += new EventHandler<KeyboardInputEventArgs>(KeyboardInput);
 			_Watch.Restart();
 			
-			// The modifier keys are added up front because Shift, Alt, Crtl and Win read them by
+			// The modifier keys are added up front because Shift, Alt, Ctrl and Win read them by
 			// key and would throw if they were missing.
 			this.InitKey(Keys.ShiftKey);
 			this.InitKey(Keys.LShiftKey);
@@ -100,7 +100,7 @@ namespace XnInput.Keyboards
 			{
 				_PressedTime[e.Key] = _Watch.ElapsedMilliseconds;
 				_BufferedEvents.Enqueue(new QueuedEvent(InputManager.InputEventType.Pressed,
-					new KeyboardEventArgs(e.Key, 0, Alt(), Shift(), Crtl(), Win())));
+					new KeyboardEventArgs(e.Key, 0, Alt(), Shift(), Ctrl(), Win())));
 			}
 			else if (old && !now) // This is button releasing
 			{
@@ -108,7 +108,7 @@ namespace XnInput.Keyboards
 				// at 1950 ms give 0.75.
 				double duration = (_Watch.ElapsedMilliseconds - _PressedTime[e.Key]) * 0.001;
 				_BufferedEvents.Enqueue(new QueuedEvent(InputManager.InputEventType.Released,
-					new KeyboardEventArgs(e.Key, duration, Alt(), Shift(), Crtl(), Win())));
+					new KeyboardEventArgs(e.Key, duration, Alt(), Shift(), Ctrl(), Win())));
 			}
 			
 			_Pressed[e.Key] = now;
@@ -137,7 +137,7 @@ namespace XnInput.Keyboards
 				// pressed 300 ms ago reports 0.3.
 				double durationheld = (_Watch.ElapsedMilliseconds - _PressedTime[kvp.Key]) * 0.001;
 				InputManager.GetInstance().RaiseInputEvent(InputManager.InputDeviceType.Keyboard, InputManager.InputEventType.Held,
-					new KeyboardEventArgs(kvp.Key, durationheld, Alt(), Shift(), Crtl(), Win()));
+					new KeyboardEventArgs(kvp.Key, durationheld, Alt(), Shift(), Ctrl(), Win()));
 			}
 		}
 
@@ -155,7 +155,7 @@ namespace XnInput.Keyboards
 				_Pressed[Keys.RMenu];
 		}
 
-		private bool Crtl()
+		private bool Ctrl()
 		{
 			return _Pressed[Keys.ControlKey] ||
 				_Pressed[Keys.LControlKey] ||
