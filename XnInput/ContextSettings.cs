@@ -1,5 +1,4 @@
 using System;
-using IntPtr = System.IntPtr;
 
 namespace XnInput
 {

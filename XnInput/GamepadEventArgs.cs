@@ -36,7 +36,7 @@ namespace XnInput
 
 			// ControlName shares its first sixteen values with Button, so the cast keeps the name;
 			// the axis names and Unknown leave InputButton at its default, A.
-			if ((int)button <= (int)Gamepad.Configuartion.ControlName.RightStick) {
+			if (button <= Gamepad.Configuartion.ControlName.RightStick) {
 				InputButton = (Button)button;
 			} else {
 				Console.WriteLine("Wrong Control Mapping.");

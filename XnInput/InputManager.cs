@@ -94,8 +94,6 @@ namespace XnInput
 
         #region Static and private members the singleton
 
-#pragma warning disable 675
-
         internal DirectInput DirectInputInterface;
 
         static InputManager _instance;

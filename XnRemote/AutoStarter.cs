@@ -70,7 +70,7 @@ namespace XnRemote
             using (RegistryKey runKey = Registry.CurrentUser.OpenSubKey(RUN_LOCATION, true))
             {
                 // The path is quoted so that spaces in it survive as one command.
-                string executablePath = "\"" + System.Windows.Forms.Application.ExecutablePath.ToString() + "\"";
+                string executablePath = "\"" + System.Windows.Forms.Application.ExecutablePath + "\"";
                 runKey.SetValue(VALUE_NAME, executablePath);
             }
         }
@@ -86,7 +86,7 @@ namespace XnRemote
             {
                 using (RegistryKey runKey = Registry.CurrentUser.OpenSubKey(RUN_LOCATION, true))
                 {
-                    string executablePath = "\"" + System.Windows.Forms.Application.ExecutablePath.ToString() + "\"";
+                    string executablePath = "\"" + System.Windows.Forms.Application.ExecutablePath + "\"";
 
                     //key not exists
                     if (runKey == null)
@@ -135,7 +135,7 @@ namespace XnRemote
 
             IWshRuntimeLibrary.IWshShortcut shortcut = (IWshRuntimeLibrary.IWshShortcut)wsh.CreateShortcut(path);
             shortcut.Description = "Start XnRemote on system startup.";
-            shortcut.TargetPath = System.Windows.Forms.Application.ExecutablePath.ToString();
+            shortcut.TargetPath = System.Windows.Forms.Application.ExecutablePath;
             shortcut.Save();
         }
 

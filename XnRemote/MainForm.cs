@@ -65,12 +65,10 @@ namespace XnRemote
 		{
 			get
 			{
-				bool remoteEnabled;
 				lock (_remoteEnabledLock)
 				{
-					remoteEnabled = _remoteEnabled;
+					return _remoteEnabled;
 				}
-				return remoteEnabled;
 			}
 			set
 			{
@@ -247,8 +245,7 @@ namespace XnRemote
 		/// </summary>
 		private void OnReleased(object sender, GamepadEventArgs e)
 		{
-			GamepadEventArgs.Button btn = e.InputButton;
-			switch (btn)
+			switch (e.InputButton)
 			{
 				case GamepadEventArgs.Button.LeftButton:
 					_holdLeftButton = 0.0f;
@@ -262,7 +259,7 @@ namespace XnRemote
 					break;
 			}
 
-			if (!RemoteEnabled) return;
+			if (RemoteEnabled)
 			{
 				switch (e.InputButton)
 				{
@@ -307,8 +304,7 @@ namespace XnRemote
 		/// </summary>
 		private void OnHeld(object sender, GamepadEventArgs e)
 		{
-			GamepadEventArgs.Button btn = e.InputButton;
-			switch (btn)
+			switch (e.InputButton)
 			{
 				case GamepadEventArgs.Button.LeftButton:
 					_holdLeftButton = (float)e.HeldDuration;

@@ -49,7 +49,7 @@ namespace XnInput.Gamepad
 		public void Connect(PlayerIndex index)
 		{
 			foreach (DeviceObjectInstance f in JoyStick.GetObjects()) {
-				if ((f.ObjectType & ObjectDeviceType.Axis) != (ObjectDeviceType)0) {
+				if ((f.ObjectType & ObjectDeviceType.Axis) != 0) {
 					// Axes are set to the range -1000 to 1000, which GetAxisValue relies on when
 					// it scales a reading to the range 0 to 1.
 					JoyStick.GetObjectPropertiesById((int)f.ObjectType).SetRange(-1000, 1000);
