@@ -33,7 +33,6 @@ namespace SlimDX.DirectInput
 	public class DeviceInstance
 	{
 		public Guid InstanceGuid { get; internal set; }
-		public Guid ProductGuid { get; internal set; }
 		public string ProductName { get; internal set; }
 		public string InstanceName { get; internal set; }
 		internal string PadFile;
@@ -91,8 +90,7 @@ namespace SlimDX.DirectInput
 
 		/// <summary>
 		/// Every file in the SLIMDX_JOYSTICKS folder, in name order; its instance GUID is the MD5
-		/// hash of the file name and its product GUID that of its name, so both stay the same from
-		/// call to call, and files of the same name are pads of the same product.
+		/// hash of the file name, so it stays the same from call to call.
 		/// </summary>
 		public IList<DeviceInstance> GetDevices(DeviceClass deviceClass, DeviceEnumerationFlags enumerationFlags)
 		{
@@ -109,7 +107,7 @@ namespace SlimDX.DirectInput
 				string name;
 				if (!lines.TryGetValue("name", out name))
 					name = Path.GetFileNameWithoutExtension(padFile);
-				devices.Add(new DeviceInstance { InstanceGuid = Hash(Path.GetFileName(padFile)), ProductGuid = Hash(name), ProductName = name, InstanceName = name, PadFile = padFile });
+				devices.Add(new DeviceInstance { InstanceGuid = Hash(Path.GetFileName(padFile)), ProductName = name, InstanceName = name, PadFile = padFile });
 			}
 			return devices;
 		}
@@ -152,14 +150,14 @@ namespace SlimDX.DirectInput
 		public Capabilities Capabilities { get; private set; }
 
 		/// <summary>
-		/// Opens the first attached game controller whose instance or product GUID is the one given.
+		/// Opens the attached game controller whose instance GUID is the one given.
 		/// </summary>
-		public Joystick(DirectInput directInput, Guid instanceOrProduct)
+		public Joystick(DirectInput directInput, Guid instance)
 		{
-			_information = directInput.GetDevices(DeviceClass.GameController, DeviceEnumerationFlags.AttachedOnly).FirstOrDefault(d => d.InstanceGuid == instanceOrProduct || d.ProductGuid == instanceOrProduct);
+			_information = directInput.GetDevices(DeviceClass.GameController, DeviceEnumerationFlags.AttachedOnly).FirstOrDefault(d => d.InstanceGuid == instance);
 			Dictionary<string, string> lines = _information == null ? null : ReadPadFile(_information.PadFile);
 			if (lines == null)
-				throw new InvalidOperationException("No attached game controller has the GUID " + instanceOrProduct + ".");
+				throw new InvalidOperationException("No attached game controller has the GUID " + instance + ".");
 
 			Capabilities = new Capabilities { ButtonCount = Numbers(lines, "buttons").FirstOrDefault(), PovCount = Numbers(lines, "povs").FirstOrDefault() };
 		}
